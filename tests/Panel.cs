@@ -65,20 +65,22 @@ internal sealed class Panel : IDisposable
     {
         lock (_lines)
             while (!condition())
-                Assert.True(Monitor.Wait(_lines, TimeSpan.FromSeconds(30)), "Nothing more came. So far:\n" + string.Join("\n", _lines));
+                Assert.True(Monitor.Wait(_lines, TimeSpan.FromSeconds(30)), "Nothing more came. So far:\n" + string.Join("\n", _lines.Select(m => m.ToJsonString())));
     }
 
-    private IEnumerable<JsonNode> Notices(string method, string id) =>
-        _lines.Where(m => (string?)m["method"] == method && (string?)m["params"]!["id"] == id);
+    private List<JsonNode> Notices(string method, string id)
+    {
+        lock (_lines) return _lines.Where(m => (string?)m["method"] == method && (string?)m["params"]!["id"] == id).ToList();
+    }
 
     public string Output(string id) => string.Concat(Notices("terminal.output", id).Select(m => (string?)m["params"]!["data"]));
 
     public bool Exited(string id) => Notices("terminal.exit", id).Any();
 
     // Opens a session and waits for PowerShell's prompt.
-    public string Open(int cols = 80)
+    public string Open()
     {
-        var id = (string)Call("terminal.open", new { cols, rows = 24 })!["id"]!;
+        var id = (string)Call("terminal.open", new { cols = 80, rows = 24 })!["id"]!;
         Until(() => Output(id).Contains("PS "));
         return id;
     }

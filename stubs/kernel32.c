@@ -1,4 +1,4 @@
-// STAND-IN for Windows' kernel32 on Linux, which has none: the ten functions Sessions.cs
+// STAND-IN for Windows' kernel32 on Linux, which has none: the eleven functions Sessions.cs
 // declares, taking their arguments as it marshals them (64-bit; BOOL as int, handles as
 // intptr_t, strings UTF-16), doing the pseudoconsole's work over a Linux pseudo-terminal.
 // stubs/run builds it into kernel32.dll.so, which .NET loads for "kernel32.dll".
@@ -70,8 +70,8 @@ static int copy(int from, int to)
     return n > 0 ? 0 : -1;
 }
 
-// Input pipe to pty, pty to output pipe, until the shell is gone or the console closes;
-// then the output pipe closes, and so Sessions.cs's reader ends.
+// Input pipe to pty, pty to output pipe, until the console closes; then the output pipe
+// closes, and so Sessions.cs's reader ends. As ConPTY does, it stays open after the shell is gone.
 static void *shuttle(void *arg)
 {
     Console *c = arg;
@@ -82,7 +82,7 @@ static void *shuttle(void *arg)
     while (poll(p, 3, -1) > 0 && !p[2].revents)
     {
         if (p[0].revents && copy(c->in, c->master)) p[0].fd = -1;
-        if (p[1].revents && copy(c->master, c->out)) break;
+        if (p[1].revents && copy(c->master, c->out)) p[1].fd = -1;
     }
     close(c->out);
     return NULL;
@@ -198,6 +198,16 @@ void ClosePseudoConsole(intptr_t pc)
     close(c->wake[0]);
     close(c->wake[1]);
     free(c);
+}
+
+// Waits for the process to end (INFINITE is the only wait asked for), leaving it for
+// CloseHandle to reap.
+unsigned WaitForSingleObject(intptr_t handle, unsigned ms)
+{
+    siginfo_t info;
+    int r;
+    while ((r = waitid(P_PID, handle, &info, WEXITED | WNOWAIT)) && errno == EINTR);
+    return r ? 0xFFFFFFFF : 0;
 }
 
 int TerminateProcess(intptr_t process, unsigned code)

@@ -20,6 +20,7 @@ internal sealed class Sessions : IDisposable
     private const int StartUseStdHandles = 0x100;
     private const uint ExtendedStartupInfoPresent = 0x80000;
     private const uint CreateUnicodeEnvironment = 0x400;
+    private const uint Infinite = 0xFFFFFFFF;
 
     private readonly Action<string, string> _output;
     private readonly Action<string> _exit;
@@ -87,6 +88,9 @@ internal sealed class Sessions : IDisposable
             _sessions[id] = session;
 
             new Thread(() => Read(session)) { IsBackground = true, Name = "terminal " + id }.Start();
+            // The pseudoconsole holds its output pipe open after the shell is gone, so the read
+            // ends only when the session closes: the shell's exit closes it.
+            new Thread(() => { WaitForSingleObject(session.Process, Infinite); Close(id); }) { IsBackground = true }.Start();
             Log.Info($"terminal: {id} started ({Shell()})");
 
             return new Contracts.TerminalId { Id = id };
@@ -253,6 +257,9 @@ internal sealed class Sessions : IDisposable
 
     [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
     private static extern bool CreateProcessW(string? app, StringBuilder cmd, nint pa, nint ta, bool inherit, uint flags, nint env, string? dir, ref STARTUPINFOEX si, out PROCESS_INFORMATION pi);
+
+    [DllImport("kernel32.dll")]
+    private static extern uint WaitForSingleObject(nint h, uint ms);
 
     [DllImport("kernel32.dll")]
     private static extern bool TerminateProcess(nint p, uint code);

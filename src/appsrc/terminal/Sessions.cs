@@ -61,7 +61,7 @@ internal sealed class Sessions : IDisposable
         try
         {
             if (!InitializeProcThreadAttributeList(list, 1, 0, ref size)) throw new Win32Exception();
-            if (!UpdateProcThreadAttribute(list, 0, PseudoConsoleAttribute, console, (nint)IntPtr.Size, 0, 0))
+            if (!UpdateProcThreadAttribute(list, 0, PseudoConsoleAttribute, console, IntPtr.Size, 0, 0))
                 throw new Win32Exception();
 
             var startup = new STARTUPINFOEX
